@@ -137,7 +137,7 @@ namespace MiviTo.Client
                     {
                         attachTarget = "w";
                     }
-                    // In the "me" branch, entityId keeps whatever value it had before.
+                    // In the "me" branch, entityId is the player's own ped.
                     if (attachTarget == "v")
                     {
                         displayText("Attaching to Vehicle", 255, 255, 255, 255, 4000);
@@ -157,6 +157,11 @@ namespace MiviTo.Client
                             displayText("no vehicle found", 255, 0, 0, 255, 4000);
                             return;
                         }
+                    }
+                    else if (attachTarget == "me")
+                    {
+                        displayText("Attaching to Person", 255, 255, 255, 255, 4000);
+                        entityId = Game.PlayerPed.Handle;
                     }
                     else
                     {
@@ -275,7 +280,7 @@ namespace MiviTo.Client
                 int obj = closestObj;
                 if (API.DoesEntityExist(closestObj) && API.IsEntityAnObject(closestObj) && !desynced)
                 {
-                    TriggerServerEvent("TelleRen-ObjectSpawner:DeleteObject", obj);
+                    TriggerServerEvent("TelleRen-ObjectSpawner:DeleteObject", API.NetworkGetNetworkIdFromEntity(obj));
                     API.DeleteEntity(ref closestObj);
                     entities.Replace(co.ToString() + ",", "");
                     
@@ -580,10 +585,10 @@ namespace MiviTo.Client
                     CitizenFX.Core.Debug.WriteLine("=================================");
                     LastPlaced = API.GetGameTimer();
                     _SpawnedObject = -1;
-                    // The server receives the preview's current world position and rotation plus
-                    // the attach target, where -1 means the world. It creates the real networked
-                    // prop and answers through SpawnedObject.
-                    TriggerServerEvent("TelleRen-ObjectSpawner:SpawnObject_s", ObjectSpawned, API.GetEntityCoords(prop, false), API.GetEntityRotation(prop, 2), entityId);
+                    // The server receives the preview's current world position and rotation, that
+                    // it is hard, the attach target, where -1 means the world, and the save group.
+                    // It creates the real networked prop and answers through SpawnedObject.
+                    TriggerServerEvent("TelleRen-ObjectSpawner:SpawnObject_s", ObjectSpawned, API.GetEntityCoords(prop, false), API.GetEntityRotation(prop, 2), true, entityId, _SaveGroup);
                     Prop p = null;
                     while (_SpawnedObject == -1) await Delay(0);
                     // Half a second lets the networked entity arrive locally before the id is
@@ -649,7 +654,7 @@ namespace MiviTo.Client
                     CitizenFX.Core.Debug.WriteLine("=================================");
                     LastPlaced = API.GetGameTimer();
                     _SpawnedObject = -1;
-                    TriggerServerEvent("TelleRen-ObjectSpawner:SpawnObject_s", ObjectSpawned, API.GetEntityCoords(prop, false), API.GetEntityRotation(prop, 2), entityId);
+                    TriggerServerEvent("TelleRen-ObjectSpawner:SpawnObject_s", ObjectSpawned, API.GetEntityCoords(prop, false), API.GetEntityRotation(prop, 2), false, entityId, _SaveGroup);
                     Prop p = null;
                     while (_SpawnedObject == -1) await Delay(0);
                     // after we have the netID, find the entity and set it to the State

@@ -32,6 +32,8 @@ namespace MiviTo.Server
             EventHandlers["TelleRen-ObjectSpawner:SaveSpawned"] += new Action<Player,int, int>(SaveSpawned);
             EventHandlers["TelleRen-ObjectSpawner:SpawnObject_s"] += new Action<Player,string, Vector3, Vector3, bool, int, string>(SpawnObject_s);
             EventHandlers["TelleRen-ObjectSpawner:DeleteObject"] += new Action<int>(DeleteObject);
+            EventHandlers["TelleRen-ObjectSpawner:UpdateSpawnObject_s"] += new Action<Player, int, string, Vector3, Vector3, bool, string>(UpdateSpawnObject_s);
+            EventHandlers["TelleRen-ObjectSpawner:CheckPermissions"] += new Action<Player>(CheckPermissions);
         }
 
         private void appsync(int r)
@@ -159,6 +161,8 @@ namespace MiviTo.Server
             p.State.Set("spawner", source.Character.NetworkId, true);
             p.State.Set("spawner_c", false, true);
             int handle = p.NetworkId;
+            SaveSpawned(source, handle, objAttachedNet);
+            SaveNewObject(source, model, coords, rotation, isHard, SaveGroup);
             API.SetEntityRotation(obj, rotation.X, rotation.Y, rotation.Z, 2, true);
             p.Rotation = rotation;
 
@@ -204,9 +208,9 @@ namespace MiviTo.Server
             p.State.Set("spawner", source.Character.NetworkId, true);
             p.State.Set("spawner_c", false, true);
             int handle = p.NetworkId;
-            
+            UpdateObject(source, id, model, coords, rotation, isHard, SaveGroup);
 
-            source.TriggerEvent("TelleRen-ObjectSpawner:SpawnedObject", handle);
+            source.TriggerEvent("TelleRen-ObjectSpawner:SpawnedObject", handle, rotation.X, rotation.Y, rotation.Z);
         }
 
         public async void UpdateObject([FromSource] Player source, int id, string model, Vector3 coords, Vector3 rotation, bool isHard, string group)

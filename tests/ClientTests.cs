@@ -140,9 +140,11 @@ public class ClientTests
     public void ClearerRemovesAPropAnotherPlayerSpawned()
     {
         var host = Spawner();
-        var other = host.Connect(client: false);
-        host.ServerEvent(other, Name + ":SpawnObject_s", "prop_bench_01a", new Vector3(1, 1, 0), new Vector3(), true, -1, Group("clearer"));
-        host.Until(() => host.Placed().Any(p => p.State.Get("spawner") != null));
+        var other = host.Connect("123456789", client: false);
+        string group = Group("clearer");
+        host.ServerEvent(other, Name + ":SpawnObject_s", "prop_bench_01a", new Vector3(1, 1, 0), new Vector3(), true, -1, group);
+        host.Until(() => host.Placed().Any(p => p.State.Get("spawner") != null) && Row("group", group) != null);
+        Assert.Equal("123456789", Row("group", group)["discord"]);
         host.Type("clearer");
         host.RunFrames(1);
         Assert.Empty(host.Placed());

@@ -27,7 +27,7 @@ namespace CitizenFX.Core
         public readonly List<WorldEntity> Entities = new List<WorldEntity>();
         public readonly List<Player> Players = new List<Player>();
         public readonly List<BaseScript> Scripts = new List<BaseScript>();
-        public readonly Dictionary<string, string> Convars = new Dictionary<string, string>();
+        internal readonly Dictionary<string, string> Convars = new Dictionary<string, string>();
 
         internal Player Creating;
         internal string Text;

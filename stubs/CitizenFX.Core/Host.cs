@@ -254,8 +254,8 @@ namespace CitizenFX.Core
                 return;
             }
             ped.AttachedTo = Entities.Where(e => e.Kind == EntityKind.Vehicle)
-                .OrderBy(e => Native.API.GetDistanceBetweenCoords(at.X, at.Y, at.Z, e.Position.X, e.Position.Y, e.Position.Z, true))
-                .FirstOrDefault(e => Native.API.GetDistanceBetweenCoords(at.X, at.Y, at.Z, e.Position.X, e.Position.Y, e.Position.Z, true) < 5);
+                .Select(e => (vehicle: e, distance: Native.API.GetDistanceBetweenCoords(at.X, at.Y, at.Z, e.Position.X, e.Position.Y, e.Position.Z, true)))
+                .Where(v => v.distance < 5).OrderBy(v => v.distance).Select(v => v.vehicle).FirstOrDefault();
             ped.AttachOffset = new Vector3();
         }
 

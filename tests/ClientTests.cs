@@ -143,6 +143,10 @@ public class ClientTests
         var other = host.Connect("123456789", client: false);
         string group = Group("clearer");
         host.ServerEvent(other, Name + ":SpawnObject_s", "prop_bench_01a", new Vector3(1, 1, 0), new Vector3(), true, -1, group);
+        host.Wait(1000);
+        Assert.Empty(host.Placed());
+        other.Aces.Add("objectspawner.use");
+        host.ServerEvent(other, Name + ":SpawnObject_s", "prop_bench_01a", new Vector3(1, 1, 0), new Vector3(), true, -1, group);
         host.Until(() => host.Placed().Any(p => p.State.Get("spawner") != null) && Row("group", group) != null);
         Assert.Equal("123456789", Row("group", group)["discord"]);
         host.Type("clearer");

@@ -1,7 +1,9 @@
+extern alias server;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using CitizenFX.Core;
 using MySqlConnector;
@@ -29,14 +31,22 @@ static class Resource
         return host;
     }
 
-    // Past the gate the way the server lets a permitted player in.
+    // Past the gate: the server synchronized, and the player holding the ace that settings.ini
+    // asks for, so CheckPermissions lets them in.
     public static Host Spawner()
     {
         var host = Start();
-        host.ClientEvent(host.LocalPlayer, Name + ":SetPermissions", true);
-        host.RunFrames(1);
+        host.Synchronize();
+        host.LocalPlayer.Aces.Add("objectspawner.use");
+        host.ServerEvent(host.LocalPlayer, Name + ":CheckPermissions");
+        host.RunFrames(2);
         return host;
     }
+
+    // The state the licence system leaves the server in.
+    public static void Synchronize(this Host host) =>
+        typeof(server::MiviTo.Server.ServerMain).GetField("synchronized", BindingFlags.NonPublic | BindingFlags.Instance)
+            .SetValue(host.Scripts.OfType<server::MiviTo.Server.ServerMain>().Single(), true);
 
     // A resource folder with its own settings.ini.
     public static string Folder(string settings)

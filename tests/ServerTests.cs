@@ -1,7 +1,6 @@
 extern alias client;
 extern alias server;
 using System.Linq;
-using System.Reflection;
 using CitizenFX.Core;
 using Xunit;
 using static Resource;
@@ -23,6 +22,8 @@ public class ServerTests
     public void UpdateSpawnObjectSpawnsTheModelAndUpdatesItsRow()
     {
         var host = Start();
+        host.Synchronize();
+        host.LocalPlayer.Aces.Add("objectspawner.use");
         string group = Group("update");
         long id = Insert("prop_bench_01a", group);
         host.ServerEvent(host.LocalPlayer, Name + ":UpdateSpawnObject_s", (int)id, "prop_roadcone02a", new Vector3(3, 4, 0), new Vector3(0, 0, 45), false, group);
@@ -47,8 +48,7 @@ public class ServerTests
         if (ace != null) host.LocalPlayer.Aces.Add(ace);
         if (role != null) host.LocalPlayer.DiscordRoles.Add(role);
         if (rolesRunning) BadgerDiscordApi.Start(host);
-        var serverMain = host.Scripts.OfType<server::MiviTo.Server.ServerMain>().Single();
-        typeof(server::MiviTo.Server.ServerMain).GetField("synchronized", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(serverMain, true);
+        host.Synchronize();
 
         host.ServerEvent(host.LocalPlayer, Name + ":CheckPermissions");
         host.RunFrames(2);

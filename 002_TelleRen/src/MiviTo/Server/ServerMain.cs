@@ -19,6 +19,7 @@ namespace MiviTo.Server
         iniconfig config = new iniconfig("TelleRen-ObjectSpawner", "settings.ini");
         bool synchronized = false;
         List<spawned> spawnedObjects = new List<spawned>();
+        Dictionary<string, bool> permitted = new Dictionary<string, bool>();
         string prophash = GenUtil.AlphaNumeric("2ds4bu1s");
         string prophandle = "none";
 
@@ -128,6 +129,7 @@ namespace MiviTo.Server
                 canRun = true;
             }
 
+            permitted[ped.Handle] = canRun;
             ped.TriggerEvent("TelleRen-ObjectSpawner:SetPermissions", canRun);
 
         }
@@ -150,10 +152,13 @@ namespace MiviTo.Server
 
         private async void SpawnObject_s([FromSource] Player source, string model, Vector3 coords, Vector3 rotation, bool isHard, int objAttachedNet, string SaveGroup = "")
         {
+            if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
+            if (!permitted.TryGetValue(source.Handle, out canRun) || !canRun) return;
             int obj = -1;
             obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
 
-            while (!API.DoesEntityExist(obj)) await BaseScript.Delay(0);
+            int t = API.GetGameTimer() + 2000;
+            while (!API.DoesEntityExist(obj)) { if (API.GetGameTimer() > t) return; await BaseScript.Delay(0); }
             await Delay(500);
             API.SetEntityRotation(obj, rotation.X, rotation.Y, rotation.Z, 2, true);
             Prop p = new Prop(obj);
@@ -196,10 +201,13 @@ namespace MiviTo.Server
 
         private async void UpdateSpawnObject_s([FromSource] Player source,int id, string model, Vector3 coords, Vector3 rotation, bool isHard, string SaveGroup = "")
         {
+            if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
+            if (!permitted.TryGetValue(source.Handle, out canRun) || !canRun) return;
             int obj = -1;
             obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
 
-            while (!API.DoesEntityExist(obj)) await BaseScript.Delay(0);
+            int t = API.GetGameTimer() + 2000;
+            while (!API.DoesEntityExist(obj)) { if (API.GetGameTimer() > t) return; await BaseScript.Delay(0); }
             await Delay(1000);
             API.SetEntityRotation(obj, rotation.X, rotation.Y, rotation.Z, 2, true);
             Prop p = new Prop(obj);

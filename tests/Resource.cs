@@ -1,6 +1,7 @@
 extern alias server;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -47,6 +48,15 @@ static class Resource
     public static void Synchronize(this Host host) =>
         typeof(server::MiviTo.Server.ServerMain).GetField("synchronized", BindingFlags.NonPublic | BindingFlags.Instance)
             .SetValue(host.Scripts.OfType<server::MiviTo.Server.ServerMain>().Single(), true);
+
+    // Runs the action where numbers are written with a decimal comma.
+    public static void DecimalComma(Action action)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { action(); }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
 
     // A resource folder with its own settings.ini.
     public static string Folder(string settings)

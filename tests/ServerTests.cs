@@ -26,13 +26,16 @@ public class ServerTests
         host.LocalPlayer.Aces.Add("objectspawner.use");
         string group = Group("update");
         long id = Insert("prop_bench_01a", group);
-        host.ServerEvent(host.LocalPlayer, Name + ":UpdateSpawnObject_s", (int)id, "prop_roadcone02a", new Vector3(3, 4, 0), new Vector3(0, 0, 45), false, group);
-        host.Until(() => (string)Row("id", id)["model"] == "prop_roadcone02a");
+        DecimalComma(() =>
+        {
+            host.ServerEvent(host.LocalPlayer, Name + ":UpdateSpawnObject_s", (int)id, "prop_roadcone02a", new Vector3(3.5f, 4, 0), new Vector3(0, 0, 45), false, group);
+            host.Until(() => (string)Row("id", id)["model"] == "prop_roadcone02a");
+        });
 
         var row = Row("id", id);
-        Assert.Equal(("3,4,0", "0,0,45", group, false), (row["coords"], row["rotation"], row["group"], row["isHard"]));
+        Assert.Equal(("3.5,4,0", "0,0,45", group, false), (row["coords"], row["rotation"], row["group"], row["isHard"]));
         var prop = host.Placed().Single();
-        Assert.Equal((3f, 4f, 45f), (prop.Position.X, prop.Position.Y, prop.Rotation.Z));
+        Assert.Equal((3.5f, 4f, 45f), (prop.Position.X, prop.Position.Y, prop.Rotation.Z));
     }
 
     [Theory]
@@ -59,7 +62,7 @@ public class ServerTests
     public void IniconfigOfEachPartReadsSectionsCommentsCaseAndFallbacks()
     {
         var host = new Host();
-        host.Start(Name, Folder("top=1\n[Settings]\n; commented=yes\nKey = first\nkey = second\neq = a=b\nnum = 4\nbad = x\nflag = TRUE\none = 1\n[other]\nkey = other\n"));
+        host.Start(Name, Folder("top=1\n[Settings]\n; commented=yes\nKey = first\nkey = second\neq = a=b\nnum = 4\nbad = x\nflag = TRUE\none = 1\nhalf = 0.5\n[other]\nkey = other\n"));
         foreach (dynamic config in new object[] { new client::Config.Reader.iniconfig(Name, "settings.ini"), new server::Config.Reader.iniconfig(Name, "settings.ini") })
         {
             Assert.Equal("1", (string)config.GetStringValue("", "top", "-"));
@@ -71,6 +74,7 @@ public class ServerTests
             Assert.Equal(4.0, (double)config.GetDoubleValue("settings", "num", 0));
             Assert.Equal(7, (int)config.GetIntValue("settings", "bad", 7));
             Assert.Equal(1.5f, (float)config.GetFloatValue("settings", "missing", 1.5f));
+            DecimalComma(() => Assert.Equal((0.5, 0.5f), ((double)config.GetDoubleValue("settings", "half", 0), (float)config.GetFloatValue("settings", "half", 0))));
             Assert.True((bool)config.GetBoolValue("settings", "flag", false));
             Assert.False((bool)config.GetBoolValue("settings", "one", false));
         }

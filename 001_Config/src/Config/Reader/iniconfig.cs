@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Globalization;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 
@@ -97,9 +98,9 @@ namespace Config.Reader
 			if (dict.ContainsKey("[" + section + "]" + key))
 			{
 				double res;
-				// TryParse uses the current culture, so decimal separators depend on the client's
+				// Numbers are read with a dot for the decimal separator, whatever the client's
 				// locale. Unparseable text returns the fallback.
-				if (double.TryParse(dict["[" + section + "]" + key], out res))
+				if (double.TryParse(dict["[" + section + "]" + key], NumberStyles.Float, CultureInfo.InvariantCulture, out res))
 				{
 					return res;
 				}
@@ -117,7 +118,7 @@ namespace Config.Reader
 			if (dict.ContainsKey("[" + section + "]" + key))
 			{
 				float res;
-				if (float.TryParse(dict["[" + section + "]" + key], out res))
+				if (float.TryParse(dict["[" + section + "]" + key], NumberStyles.Float, CultureInfo.InvariantCulture, out res))
 				{
 					return res;
 				}

@@ -2,6 +2,7 @@ using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace Config.Reader
@@ -88,7 +89,7 @@ namespace Config.Reader
             if (dict.ContainsKey("[" + section + "]" + key))
             {
                 double result;
-                if (double.TryParse(dict["[" + section + "]" + key], out result))
+                if (double.TryParse(dict["[" + section + "]" + key], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
                 {
                     return result;
                 }
@@ -108,7 +109,7 @@ namespace Config.Reader
             if (dict.ContainsKey("[" + section + "]" + key))
             {
                 float result;
-                if (float.TryParse(dict["[" + section + "]" + key], out result))
+                if (float.TryParse(dict["[" + section + "]" + key], NumberStyles.Float, CultureInfo.InvariantCulture, out result))
                 {
                     return result;
                 }

@@ -107,11 +107,9 @@ namespace CitizenFX.Core.Native
         {
             var e = H.RayHits[rayHandle];
             hit = e != null;
-            if (hit)
-            {
-                endCoords = e.Position;
-                entityHit = e.Handle;
-            }
+            if (hit) endCoords = e.Position;
+            // As in the game, a miss writes 0 for the entity.
+            entityHit = hit ? e.Handle : 0;
             return 2;
         }
 

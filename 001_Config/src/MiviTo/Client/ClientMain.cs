@@ -148,7 +148,7 @@ namespace MiviTo.Client
                         else
                         {
                             // If the player is not in a vehicle, a raycast in front of them picks
-                            // a vehicle. The raycast returns -1 when nothing is hit, and that
+                            // a vehicle. GetNearestVehicle returns -1 when nothing is hit, and that
                             // aborts the spawn.
                             entityId = GetNearestVehicle();
                         }
@@ -784,7 +784,7 @@ namespace MiviTo.Client
             Vector3 surfaceNormal = new Vector3();
             int entityHit = -1;
             int result = API.GetRaycastResult(shapeTest, ref hit, ref endCoords, ref surfaceNormal, ref entityHit);
-            return entityHit;
+            return hit ? entityHit : -1;
         }
         public class TextColor
         {

@@ -35,7 +35,7 @@ namespace Config.Reader
                         line = line.Trim();
                         if (line.Length == 0) continue;
                         // Lines starting with ';' are comments and are skipped whole.
-                        if (line[0] == ';' || (";" != "" && line.StartsWith(";"))) continue;
+                        if (line.StartsWith(";")) continue;
 
                         //new section
                         if (line.StartsWith("[") && line.Contains("]"))
@@ -48,20 +48,20 @@ namespace Config.Reader
                             string value = line.Substring(line.IndexOf('=') + 1).Trim();
                             // Stored keys are lowercased as "[section]key". Keys before any header
                             // fall under "[]", so they are read with an empty section.
-                            string newLookup = $"[{section}]{key}".ToLower(); ;
+                            string newLookup = $"[{section}]{key}".ToLower();
                             if (dict.ContainsKey(newLookup))
                             {
                                 // A repeated key keeps its first value under the plain name. Later
-                                // copies become "-2", "-3" and so on, e.g. the third "[a]x" is
-                                // stored as "[a]x-2" is taken, so "[a]x-3". Getters only read the
-                                // plain name, so the first value wins.
-                                int recurLookup = 1;
+                                // copies become "-2", "-3" and so on, so the third "[a]x" is
+                                // stored as "[a]x-3". Getters only read the plain name, so the
+                                // first value wins.
+                                int index = 1;
                                 while (true)
                                 {
-                                    string executeNewLookup = $"{newLookup}-{++recurLookup}";
-                                    if (!dict.ContainsKey(executeNewLookup))
+                                    string numberedLookup = $"{newLookup}-{++index}";
+                                    if (!dict.ContainsKey(numberedLookup))
                                     {
-                                        dict.Add(executeNewLookup, value);
+                                        dict.Add(numberedLookup, value);
                                         break;
                                     }
 

@@ -31,7 +31,7 @@ namespace Config.Reader
                         if (line.Length == 0)
                             continue;
 
-                        if (!string.IsNullOrEmpty(";") && line.StartsWith(";"))
+                        if (line.StartsWith(";"))
                             continue;
 
                         if (line.StartsWith("[") && line.Contains("]"))

@@ -110,8 +110,8 @@ namespace MiviTo.Client
                 Debug.WriteLine("first run");
                 // Casting -1 to Control leaves the menu with no toggle key, so it opens only
                 // through /spawner.
-                MenuAPI.MenuController.MenuToggleKey = (Control)(-1);
-                MenuAPI.MenuController.EnableMenuToggleKeyOnController = false;
+                MenuController.MenuToggleKey = (Control)(-1);
+                MenuController.EnableMenuToggleKeyOnController = false;
                 await LoadObjects();
                 API.RegisterCommand("clearer", new Action(ClearClosest), false);
                 API.RegisterCommand("deleter", new Action(DeleteClosest), false);
@@ -234,7 +234,6 @@ namespace MiviTo.Client
         }
         private void OpenMenu()
         {
-            List<SpawnableObject> objects = this.objects; 
             objmenu.ClearMenuItems();
             foreach (SpawnableObject item in objects)
             {
@@ -277,10 +276,9 @@ namespace MiviTo.Client
             // Handles are positive, so 0 means no match was found.
             if (closestObj > 0)
             {
-                int obj = closestObj;
                 if (API.DoesEntityExist(closestObj) && API.IsEntityAnObject(closestObj) && !desynced)
                 {
-                    TriggerServerEvent("TelleRen-ObjectSpawner:DeleteObject", API.NetworkGetNetworkIdFromEntity(obj));
+                    TriggerServerEvent("TelleRen-ObjectSpawner:DeleteObject", API.NetworkGetNetworkIdFromEntity(closestObj));
                     API.DeleteEntity(ref closestObj);
                     entities.Replace(co.ToString() + ",", "");
                     
@@ -389,7 +387,7 @@ namespace MiviTo.Client
         /// This is also called from the server event SpawnObject_c, from the menu, and after each
         /// placement when duplicate is on. Each call replaces any preview still being edited.
         /// </summary>
-        private async void SpawnObject(string thing, Vector3? Position, Vector3? Rotation, string SaveGroup = "")
+        private async void SpawnObject(string model, Vector3? Position, Vector3? Rotation, string SaveGroup = "")
         {
             _SaveGroup = SaveGroup;
             _SpawnedObject = -1;
@@ -402,9 +400,9 @@ namespace MiviTo.Client
                 coords = Position.Value;
             }
             ecoords = coords;
-            ObjectSpawned = thing;
-            int modelHash = API.GetHashKey(thing);
-            await LoadProp(thing);
+            ObjectSpawned = model;
+            int modelHash = API.GetHashKey(model);
+            await LoadProp(model);
             x = 0.0f;
             y = 0.0f;
             // x, y and z start as the offset used when attaching: 1 unit up from the bone. For
@@ -579,24 +577,23 @@ namespace MiviTo.Client
                     Tick -= ObjectMoverTick;
                     editMode = false;
                     changed = false;
-                    CitizenFX.Core.Debug.WriteLine("=================================");
-                    CitizenFX.Core.Debug.WriteLine("Object Set HARD @ " + x + "," + y + "," + z + "," + px + "," + py + "," + pz);
-                    CitizenFX.Core.Debug.WriteLine((attachTarget == "v" ? "Vehicle: " : (attachTarget == "me" ? "Person: " : "World: ")) + entityId.ToString());
-                    CitizenFX.Core.Debug.WriteLine("=================================");
+                    Debug.WriteLine("=================================");
+                    Debug.WriteLine("Object Set HARD @ " + x + "," + y + "," + z + "," + px + "," + py + "," + pz);
+                    Debug.WriteLine((attachTarget == "v" ? "Vehicle: " : (attachTarget == "me" ? "Person: " : "World: ")) + entityId.ToString());
+                    Debug.WriteLine("=================================");
                     LastPlaced = API.GetGameTimer();
                     _SpawnedObject = -1;
                     // The server receives the preview's current world position and rotation, that
                     // it is hard, the attach target, where -1 means the world, and the save group.
                     // It creates the real networked prop and answers through SpawnedObject.
                     TriggerServerEvent("TelleRen-ObjectSpawner:SpawnObject_s", ObjectSpawned, API.GetEntityCoords(prop, false), API.GetEntityRotation(prop, 2), true, entityId, _SaveGroup);
-                    Prop p = null;
                     while (_SpawnedObject == -1) await Delay(0);
                     // Half a second lets the networked entity arrive locally before the id is
                     // turned into a handle.
                     await Delay(500);
                     // after we have the netID, find the entity and set it to the State
                     int tmpProp = API.NetworkGetEntityFromNetworkId(_SpawnedObject);
-                    p = new Prop(tmpProp);
+                    Prop p = new Prop(tmpProp);
                     // The network id can map to an entity that does not exist yet, so this keeps
                     // resolving it each frame until the prop appears.
                     while (!p.Exists())
@@ -648,18 +645,17 @@ namespace MiviTo.Client
                     Tick -= ObjectMoverTick;
                     editMode = false;
                     changed = false;
-                    CitizenFX.Core.Debug.WriteLine("=================================");
-                    CitizenFX.Core.Debug.WriteLine("Object Set SOFT @ " + x + "," + y + "," + z + "," + px + "," + py + "," + pz);
-                    CitizenFX.Core.Debug.WriteLine((attachTarget == "v" ? "Vehicle: " : (attachTarget == "me" ? "Person: " : "World: ")) + entityId.ToString());
-                    CitizenFX.Core.Debug.WriteLine("=================================");
+                    Debug.WriteLine("=================================");
+                    Debug.WriteLine("Object Set SOFT @ " + x + "," + y + "," + z + "," + px + "," + py + "," + pz);
+                    Debug.WriteLine((attachTarget == "v" ? "Vehicle: " : (attachTarget == "me" ? "Person: " : "World: ")) + entityId.ToString());
+                    Debug.WriteLine("=================================");
                     LastPlaced = API.GetGameTimer();
                     _SpawnedObject = -1;
                     TriggerServerEvent("TelleRen-ObjectSpawner:SpawnObject_s", ObjectSpawned, API.GetEntityCoords(prop, false), API.GetEntityRotation(prop, 2), false, entityId, _SaveGroup);
-                    Prop p = null;
                     while (_SpawnedObject == -1) await Delay(0);
                     // after we have the netID, find the entity and set it to the State
                     int tmpProp = API.NetworkGetEntityFromNetworkId(_SpawnedObject);
-                    p = new Prop(tmpProp);
+                    Prop p = new Prop(tmpProp);
                     while (!p.Exists())
                     {
                         tmpProp = API.NetworkGetEntityFromNetworkId(_SpawnedObject);
@@ -783,7 +779,7 @@ namespace MiviTo.Client
             Vector3 endCoords = new Vector3();
             Vector3 surfaceNormal = new Vector3();
             int entityHit = -1;
-            int result = API.GetRaycastResult(shapeTest, ref hit, ref endCoords, ref surfaceNormal, ref entityHit);
+            API.GetRaycastResult(shapeTest, ref hit, ref endCoords, ref surfaceNormal, ref entityHit);
             return hit ? entityHit : -1;
         }
         public class TextColor
@@ -820,7 +816,7 @@ namespace MiviTo.Client
             tc.a = a;
             Tick += displayTextTick;
             // This call ends when its duration passes or when a newer call clears displaying.
-            while (CitizenFX.Core.Native.API.GetGameTimer() - start < duration && displaying)
+            while (API.GetGameTimer() - start < duration && displaying)
             {
                 await BaseScript.Delay(0);
             }
@@ -890,7 +886,7 @@ namespace MiviTo.Client
         {
             foreach (TelleRen.Models.spawned item in spawnedItems)
             {
-                Debug.WriteLine("DEBUG: spawned by: " + item.spawnedBy.ToString() + " object: " + item.spawnedObject.ToString() + " ME: " + CitizenFX.Core.Game.Player.ServerId.ToString());
+                Debug.WriteLine("DEBUG: spawned by: " + item.spawnedBy.ToString() + " object: " + item.spawnedObject.ToString() + " ME: " + Game.Player.ServerId.ToString());
                 Debug.WriteLine("{ \"Type\": \"Prop\", \"Position\": { \"X\": \"" + item.position.X + "\", \"Y\": \"" + item.position.Y + "\", \"Z\": \"" + item.position.Z + "\" }, \"Rotation\": { \"X\": \"" + item.rotation.X + "\", \"Y\": \"" + item.rotation.Y + "\", \"Z\": \"" + item.rotation.Z + "\" }, \"Hash\": \"" + API.GetEntityModel(API.NetworkGetEntityFromNetworkId(item.spawnedObject)).ToString() + "\", \"Dynamic\": \"false\", \"Quaternion\": { \"X\": \"0\", \"Y\": \"0\", \"Z\": \"0\", \"W\": \"0\" }, \"Door\": \"false\"}");
             }
         }

@@ -73,7 +73,7 @@ namespace MiviTo.Server
             GenUtil.DesyncFix(API.GetCurrentResourceName());
         }
 
-        private void CheckPermissions([FromSource] Player ped)
+        private void CheckPermissions([FromSource] Player source)
         {
             if (!synchronized)
                 return;
@@ -91,7 +91,7 @@ namespace MiviTo.Server
                     {
                         for (int i = 0; i < whitelist.Length; i++)
                         {
-                            if (API.IsPlayerAceAllowed(ped.Handle, whitelist[i]))
+                            if (API.IsPlayerAceAllowed(source.Handle, whitelist[i]))
                             {
                                 canRun = true;
                                 break;
@@ -100,7 +100,7 @@ namespace MiviTo.Server
                     }
                     else if (config.GetBoolValue("settings", "useBadgerPermissions", true))
                     {
-                        dynamic payload = Exports["Badger_Discord_API"].GetDiscordRoles(ped.Handle);
+                        dynamic payload = Exports["Badger_Discord_API"].GetDiscordRoles(source.Handle);
 
                         for (int j = 0; j < payload.Count; j++)
                         {
@@ -130,8 +130,8 @@ namespace MiviTo.Server
                 canRun = true;
             }
 
-            permitted[ped.Handle] = canRun;
-            ped.TriggerEvent("TelleRen-ObjectSpawner:SetPermissions", canRun);
+            permitted[source.Handle] = canRun;
+            source.TriggerEvent("TelleRen-ObjectSpawner:SetPermissions", canRun);
 
         }
 
@@ -155,8 +155,7 @@ namespace MiviTo.Server
         {
             if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
             if (!permitted.TryGetValue(source.Handle, out canRun) || !canRun) return;
-            int obj = -1;
-            obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
+            int obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
 
             int t = API.GetGameTimer() + 2000;
             while (!API.DoesEntityExist(obj)) { if (API.GetGameTimer() > t) return; await BaseScript.Delay(0); }
@@ -192,7 +191,7 @@ namespace MiviTo.Server
 
             try
             {
-                dynamic r = await WSQL.InsertAsync(q, parameters, null);
+                await WSQL.InsertAsync(q, parameters, null);
             }
             catch (Exception ex)
             {
@@ -204,8 +203,7 @@ namespace MiviTo.Server
         {
             if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
             if (!permitted.TryGetValue(source.Handle, out canRun) || !canRun) return;
-            int obj = -1;
-            obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
+            int obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
 
             int t = API.GetGameTimer() + 2000;
             while (!API.DoesEntityExist(obj)) { if (API.GetGameTimer() > t) return; await BaseScript.Delay(0); }
@@ -238,7 +236,7 @@ namespace MiviTo.Server
 
             try
             {
-                dynamic r = await WSQL.ExecuteNonQueryAsync(q, parameters, null);
+                await WSQL.ExecuteNonQueryAsync(q, parameters, null);
             }
             catch (Exception ex)
             {

@@ -135,6 +135,13 @@ namespace MiviTo.Server
 
         }
 
+        // A player without a recorded yes is asked again, so a newly granted ace counts.
+        bool Permitted(Player source)
+        {
+            if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
+            return permitted.TryGetValue(source.Handle, out canRun) && canRun;
+        }
+
         private void SaveSpawned([FromSource] Player source, int spawnedObject, int vehicleAttached)
         {
             var a = new spawned();
@@ -153,8 +160,7 @@ namespace MiviTo.Server
 
         private async void SpawnObject_s([FromSource] Player source, string model, Vector3 coords, Vector3 rotation, bool isHard, int objAttachedNet, string SaveGroup = "")
         {
-            if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
-            if (!permitted.TryGetValue(source.Handle, out canRun) || !canRun) return;
+            if (!Permitted(source)) return;
             int obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
 
             int t = API.GetGameTimer() + 2000;
@@ -201,8 +207,7 @@ namespace MiviTo.Server
 
         private async void UpdateSpawnObject_s([FromSource] Player source,int id, string model, Vector3 coords, Vector3 rotation, bool isHard, string SaveGroup = "")
         {
-            if (!permitted.TryGetValue(source.Handle, out bool canRun) || !canRun) CheckPermissions(source);
-            if (!permitted.TryGetValue(source.Handle, out canRun) || !canRun) return;
+            if (!Permitted(source)) return;
             int obj = API.CreateObjectNoOffset((uint)API.GetHashKey(model), coords.X, coords.Y, coords.Z, true, false, false);
 
             int t = API.GetGameTimer() + 2000;
